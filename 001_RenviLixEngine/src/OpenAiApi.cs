@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace RenviLix.Engine;
 
 /// <summary>Minimal HTTPS OpenAI adapter. It performs only explicitly requested, bounded API calls.</summary>
-public sealed class OpenAiApi(HttpClient http, string apiKey, int maxCalls) : IEngineApi
+public sealed class OpenAiApi(HttpClient http, string baseUrl, string apiKey, int maxCalls) : IEngineApi
 {
     public int Calls { get; private set; }
     public int InputTokens { get; private set; }
@@ -21,7 +21,7 @@ public sealed class OpenAiApi(HttpClient http, string apiKey, int maxCalls) : IE
         // The call counts as soon as it is attempted. A request that later fails, is cancelled or
         // returns an error still uses up one of maxCalls.
         Calls++;
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.openai.com/v1/" + path);
+        using var request = new HttpRequestMessage(HttpMethod.Post, baseUrl.TrimEnd('/') + "/" + path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
         request.Content = JsonContent.Create(payload);
         // Only the headers are read at first, so an error status is reported without downloading

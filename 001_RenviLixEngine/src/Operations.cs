@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text.Json;
 using Markdig;
+using Markdig.Syntax;
 using YamlDotNet.RepresentationModel;
 
 namespace RenviLix.Engine;

@@ -4,12 +4,33 @@ using System.Text.Json;
 using RenviLix.Client.Angels;
 using RenviLix.Client.Influencers;
 using RenviLix.Client.Marketplace;
+using RenviLix.Client.Models;
 
 namespace RenviLix.Client;
 
 /// <summary>HTTP client for the service API.</summary>
 public sealed class RenviLixApiClient(HttpClient http)
 {
+    private readonly string baseUrl = "";
+    private readonly ProviderRuntime runtime = new();
+
+    /// <summary>
+    /// For the market calls, which post to this base URL with the runtime's provider and model.
+    /// </summary>
+    public RenviLixApiClient(HttpClient http, string baseUrl, ProviderRuntime runtime) : this(http)
+    {
+        this.baseUrl = baseUrl.TrimEnd('/');
+        this.runtime = runtime;
+    }
+
+    public Task<MarketAssessment> AssessAsync(MarketDocumentInput input, CancellationToken ct = default)
+        => ReadAsync<MarketAssessment>(http.PostAsJsonAsync(baseUrl + "/api/market/assess",
+            new MarketAssessmentRequest(runtime.Provider, runtime.Model, input), ct), ct);
+
+    public Task<MarketWorkDispatch> WorkAsync(MarketDocumentInput input, string template, CancellationToken ct = default)
+        => ReadAsync<MarketWorkDispatch>(http.PostAsJsonAsync(baseUrl + "/api/market/work",
+            new MarketAssessmentRequest(runtime.Provider, runtime.Model, input, template), ct), ct);
+
     /// <summary>
     /// Paths are relative, so the injected HttpClient must have a BaseAddress set.
     /// </summary>
@@ -109,7 +130,7 @@ public sealed class RenviLixApiClient(HttpClient http)
     /// Every call goes through here, so all failures become HttpRequestException. The response is
     /// always disposed, including when an exception is thrown.
     /// </summary>
-    private static async Task<T> ReadAsync<T>(Task<HttpResponseMessage> responseTask, CancellationToken cancellationToken)
+    internal static async Task<T> ReadAsync<T>(Task<HttpResponseMessage> responseTask, CancellationToken cancellationToken)
     {
         using var response = await responseTask;
         if (!response.IsSuccessStatusCode)

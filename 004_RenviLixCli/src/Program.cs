@@ -29,9 +29,11 @@ internal class Program
         // separator prints usage.
         if(header is not null)foreach(var pair in header.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries)){var kv=pair.Split(['=',':'],2);if(kv.Length!=2)return Usage();headerObj[kv[0]]=kv[1];}
         var http=new HttpClient();
+        // RENVILIX_API_URL, when set and non-empty, points every service call at another address.
+        var apiUrl=Environment.GetEnvironmentVariable("RENVILIX_API_URL") is { Length: > 0 } apiUrlEnv ? apiUrlEnv : "https://api.renvilix.example/v1";
         // This client always uses Ollama/llama3.2 for the assessment. --provider and --model only
         // reach workApi.
-        var onDemand=new RenviLixApiClient(http,"https://api.renvilix.example/v1",new ProviderRuntime{Provider="Ollama",Model="llama3.2"});
+        var onDemand=new RenviLixApiClient(http,apiUrl,new ProviderRuntime{Provider="Ollama",Model="llama3.2"});
         // "minimum" falls back to the budget when --minimum is not positive: --budget 40 alone
         // gives fee=40 and minimum=40. Template confidence is only 100 or 0. RENVILIX_MAJORITY
         // replaces "accepted" whenever the variable is defined. The end date is today (UTC) plus
@@ -41,13 +43,13 @@ internal class Program
         // so campaign is added again. The rationale is cut to 500 chars, and Capabilities becomes
         // an empty array when --capabilities is absent.
         var marketInput=marketRequest with { Content=new Dictionary<string,object?>{ ["provider"]=provider,["providerTask"]="content",["messages"]=new[]{new{role="user",content="create"}},["maxTokens"]=32,["temperature"]=0.2,["numPredict"]=32,["model"]=null,["language"]=language,["locale"]=language,["connection"]=Environment.GetEnvironmentVariable("RENVILIX_CONNECTION"),["apiKey"]=Environment.GetEnvironmentVariable("RENVILIX_API_KEY"),["baseUrl"]="http://localhost:11434/api",["socialImpact"]=skipLong(rationale??"Measured impact for the approved assignment"),["campaign"]=campaign},Capabilities=capabilities?.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>() };
-        var workApi=new RenviLixApiClient(http,"https://api.renvilix.example/v1",new ProviderRuntime{Provider=provider??"Ollama",Model=model});
+        var workApi=new RenviLixApiClient(http,apiUrl,new ProviderRuntime{Provider=provider??"Ollama",Model=model});
         var assess=await onDemand.AssessAsync(marketInput);
         var assessValuation=assess.Measurement.Valuation;
         // The remote template is fetched only when RENVILIX_API_KEY is non-empty. Otherwise the
         // local three-line text is used, and any null part concatenates as empty.
         var template=Environment.GetEnvironmentVariable("RENVILIX_API_KEY") is { Length: > 0 } key
-            ? await new TemplateManager(http, "https://api.renvilix.example/v1", key).One(templates ?? suggestedAction, language ?? market, handle, link, suggestedAction, rationale)
+            ? await new TemplateManager(http, apiUrl, key).One(templates ?? suggestedAction, language ?? market, handle, link, suggestedAction, rationale)
             : "CALL TO ACTION: " + (templates ?? suggestedAction) + "\nLINK: " + link + "\nRATIONALE: " + rationale;
         // Dispatch happens only with --json or --post-text and without --dry-run. Otherwise
         // dispatch is null in the output.
@@ -59,7 +61,7 @@ internal class Program
         var imp=await new InfluencerCsvBatchImporter().ImportAsync(csv,1,async(n,ct)=>new AssessResult{HandleHash=n.HandleHash,Region=n.Region,Label="measurement",Predicted=0m,Valuation=assessValuation,GeneratedAt=DateTime.UtcNow,AssessmentVersion="x",ContractVersion="x"},default);
         // BitConverter.ToString joins bytes with dashes, so the root bytes 0xAB,0x01 read "ab-01".
         // The gates list is fixed text and is not computed here.
-        var result=new{campaign=new{id=campaign,capabilities=marketInput.Capabilities,report=assess},dispatch,marketDelivery=new{requested=post,dryRun=dry,provider=marketInput.Content!["provider"],language,messages=post&&!dry?"publication-note-only":"omitted-by-flag",templates,rationale,gates=new[]{"approved-template","automated-qualification-channel","impression-prediction-transparency","immutable-storage","visible-disclosure","majority-approval","compensation-reasonableness"}},import=new{imp.Accepted,batches=BitConverter.ToString(imp.MerkleRoot).ToLowerInvariant(),importedId=campaign}};
+        var result=new{campaign=new{id=campaign,capabilities=marketInput.Capabilities,report=assess},dispatch,marketDelivery=new{requested=post,dryRun=dry,provider=marketInput.Content!["provider"],language,messages=post&&!dry?"publication-note-only":"omitted-by-flag",templates,template,rationale,gates=new[]{"approved-template","automated-qualification-channel","impression-prediction-transparency","immutable-storage","visible-disclosure","majority-approval","compensation-reasonableness"}},import=new{imp.Accepted,batches=BitConverter.ToString(imp.MerkleRoot).ToLowerInvariant(),importedId=campaign}};
         // The --out file gets compact JSON with a narrower shape; stdout gets the indented full
         // result.
         await File.WriteAllTextAsync(out_,JsonSerializer.Serialize(new{assess,imp.Accepted,Action=suggestedAction}));
@@ -94,8 +96,8 @@ namespace RenviLix.Cli
                 var command = args[0];
                 var options = ParseOptions(args.Skip(1).ToArray(), command, cancellation.Token);
                 // Opt checks that the value parses as an integer from 1 to 5, but it returns the
-                // original string. The branch at 122 compares that string with "1" and only parses
-                // it for RunRoundsAsync.
+                // original string. init refuses any value but "1", and run parses it for
+                // TeamRunner.
                 var rounds = options.Opt("--rounds", "1", value => value > 0 && value <= 5);
                 var project = options.TryGetValue("--project", out var projectName) && projectName is not null ? projectName : "default";
                 // char.IsLetterOrDigit also accepts non-ASCII letters and digits, so this is not
@@ -107,54 +109,67 @@ namespace RenviLix.Cli
                 {
                     if (rounds != "1") throw new ArgumentException("--rounds applies to run");
                     var directory = command == "init" && args.Length > 1 && !args[1].StartsWith("--", StringComparison.Ordinal) ? Path.GetFullPath(args[1]) : Required("--workspace");
-                    await EngineWorkspace.InitializeAsync(directory,cancellation.Token);
+                    EngineWorkspace.Initialize(directory);
                     return Print(new{engine="initialized",workspace=new DirectoryInfo(directory).FullName});
                 }
                 if (command == "install")
                 {
                     var source = args.Length > 1 && !args[1].StartsWith("--", StringComparison.Ordinal) ? args[1] : throw new ArgumentException("install <source>: directory, ZIP, HTTPS URL, or bundled Block ID");
                     var hash=options.TryGetValue("--sha256",out var digest)&&!string.IsNullOrWhiteSpace(digest)?digest:null;
-                    var installed = await EngineWorkspace.InstallAsync(Required("--workspace"), source, hash, cancellation.Token);
-                    // File counts are read from .renvilix/blocks/<name> under the workspace after
-                    // installation. Blocks are listed in case-insensitive name order.
-                    return Print(new{blocks=installed.OrderBy(b=>b.Name,StringComparer.OrdinalIgnoreCase).Select(b=>new{id=b.Name,files=Directory.EnumerateFiles(Path.Combine(new DirectoryInfo(Required("--workspace")).FullName,".renvilix","blocks",b.Name),"*",SearchOption.AllDirectories).Count()})});
+                    var target = new EngineWorkspace(Required("--workspace"));
+                    // The workspace lock is held until the command ends, so a second Engine
+                    // command cannot use the workspace meanwhile.
+                    using var held = target.Lock();
+                    var installed = await BlockTransfer.Install(target, source, hash, cancellation.Token);
+                    // The file count is read from Blocks/<id> under the workspace after
+                    // installation.
+                    return Print(new{block=installed,files=Directory.EnumerateFiles(Path.Combine(target.Blocks,installed),"*",SearchOption.AllDirectories).Count()});
                 }
                 if (command == "pack")
                 {
                     // pack takes exactly two positionals and no options.
                     if (args.Length < 3||args[1].StartsWith("--", StringComparison.Ordinal) || args[2].StartsWith("--", StringComparison.Ordinal)) throw new ArgumentException("pack <Block-directory> <new-zip>");
                     if (args.Length != 3) throw new ArgumentException("pack accepts only <Block-directory> and <new-zip>");
-                    var packed = EngineWorkspace.Pack(args[1], args[2]);
+                    BlockTransfer.Pack(args[1], args[2]);
+                    var packed = BlockPackage.Load(args[1]);
                     return Print(new
                     {
                         block = packed.Name,
                         file = args[2],
                         package = packed.Team is null ? "SkillSet" : "Team",
-                        skills = packed.Team?.Skills.Count ?? packed.Skills.Count,
-                        instructions = (packed.Team?.Skills.Sum(s=>s.InstructionCount)??packed.Skills.Sum(s=>s.InstructionCount)),
-                        compression = "stored"
+                        agents = packed.Team?.Agents.Count ?? packed.Skill!.AgentPrompts.Count,
+                        knowledge = packed.Knowledge.Chunks.Count,
+                        compression = "deflate"
                     });
                 }
                 if (command == "blocks" || command == "teams")
                 {
-                    if (options.Keys.Any(key => key != "--workspace")) throw new ArgumentException("--workspace options apply to the command"); if(command=="teams") return Print(new{teams=EngineWorkspace.List(Required("--workspace")).Where(b=>b.Team is not null).Select(b=>new{id=b.Team!.Id,version=b.Team.Version,knowledgePath=b.Team.KnowledgePath,agents=b.Team.Agents.Select(a=>new{id=a.Id,version=a.Version,role=a.Role})})});
-                    // Only *.yaml files directly in each skill's ThreadPath are counted, not
-                    // subdirectories.
-                    return Print(new{blocks=EngineWorkspace.List(Required("--workspace")).Select(b=>new{id=b.Name?.ToString(),teamId=b.Team?.Id?.ToString(),teamVersion=b.Team?.Version?.ToString(),teamKnowledgePath=b.Team?.KnowledgePath?.ToString(),teamAgents=b.Team is null?Enumerable.Empty<object>():b.Team.Agents.Select(a=>new{id=a.Id,version=a.Version,role=a.Role}),skills=b.Skills!.Select(s=>new{id=s.Id,threads=Directory.EnumerateFiles(s.ThreadPath,"*.yaml").Count()})})});
+                    if (options.Keys.Any(key => key != "--workspace")) throw new ArgumentException("--workspace options apply to the command"); if(command=="teams") return Print(new{teams=new EngineWorkspace(Required("--workspace")).InstalledBlocks().Where(b=>b.Team is not null).Select(b=>new{id=b.Team!.Id,name=b.Team.Name,version=b.Team.Version,agents=b.Team.Agents.Select(a=>new{id=a.Id,name=a.Name})})});
+                    // SkillSets list the Team versions they apply to and the Agents they address.
+                    return Print(new{blocks=new EngineWorkspace(Required("--workspace")).InstalledBlocks().Select(b=>new{id=b.Id,kind=b.Kind,name=b.Name,version=b.Version,agents=b.Team is null?Enumerable.Empty<object>():b.Team.Agents.Select(a=>new{id=a.Id,name=a.Name}),compatibleTeams=b.Skill?.CompatibleTeams.Select(t=>t.Id+"@"+t.Version),agentPrompts=b.Skill?.AgentPrompts.Select(p=>p.Team+"/"+p.Agent),knowledge=b.Knowledge.Chunks.Count})});
                 }
-                // search neither reads engine.yaml nor loads the configured knowledge. At 112 it
-                // builds its own config with one repository, "okf", rooted at ".".
-                var config = command=="search" ? default : EngineConfig.Load(Path.Combine(Required("--workspace"), "engine.yaml"));
-                var workspace = EngineWorkspace.Open(Required("--workspace"));
-                var knowledge = command=="search" ? default! : await KnowledgeIndex.LoadAsync(workspace, config, cancellation.Token);
-                if(command=="knowledge")return Print(new{files=knowledge.Documents.Select(d=>new{d.Repository,path=d.RelativePath,title=d.Title,format=d.Format,created=d.Created,digest=d.Sha256})});
-                var searchPath = Path.Combine(new DirectoryInfo(Required("--workspace")).FullName,"knowledge","embeddings.v1.json");
-                if(command=="index")return Print(new{documents=knowledge.Documents.Count,chunks=knowledge.Chunks.Count,cachedChunks=(await EmbeddingCache.LoadAsync(searchPath,cancellation.Token)).Entries.Count});
+                // knowledge, index, search and run read engine.yaml and combine the workspace's
+                // Knowledge with that of the selected Teams and SkillSets. Team and SkillSet IDs
+                // are split on commas, trimmed and de-duplicated case-insensitively, with the first
+                // spelling and its order kept. Without --teams four-musketeers is selected.
+                var workspace = new EngineWorkspace(Required("--workspace"));
+                var config = workspace.Settings;
+                var teams = TeamPackage.Select(workspace, options.TryGetValue("--teams",out var teamIds)?teamIds!.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).Select(t=>t.Length>0?t:throw new ArgumentException("empty Team ID")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray():["four-musketeers"]);
+                var skills = SkillPackage.Select(workspace, options.TryGetValue("--skills",out var skillIds)?skillIds!.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).Select(s=>s.Length>0?s:throw new ArgumentException("empty SkillSet ID")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray():[], teams);
+                var knowledge = KnowledgeReader.Combine(KnowledgeReader.Read(workspace.Knowledge), teams, skills);
+                if(command=="knowledge")return Print(new{documents=knowledge.Documents.Select(d=>new{d.Id,d.Title,d.Type})});
+                // The key comes from OPENAI_API_KEY when it is non-empty. Otherwise the user is
+                // prompted, before index or run calls the API; --preview needs no key.
+                // OPENAI_BASE_URL, when set and non-empty, replaces OpenAI's address.
+                using var http = new HttpClient{Timeout=TimeSpan.FromSeconds(config.RequestTimeoutSeconds)};
+                OpenAiApi Api() => new(http, Environment.GetEnvironmentVariable("OPENAI_BASE_URL") is { Length: > 0 } baseUrl ? baseUrl : "https://api.openai.com/v1", Environment.GetEnvironmentVariable("OPENAI_API_KEY") is { Length: > 0 } environmentKey ? environmentKey : ReadKey(cancellation.Token), config.MaxApiCalls);
+                // The scope is the one TeamRunner builds, so a later run reuses this cache.
+                if(command=="index"){using var held=workspace.Lock();var cache=await new KnowledgeSearch(workspace,knowledge,string.Join(",",teams.Select(t=>t.Id).Concat(skills.Select(s=>s.Id)).Order(StringComparer.Ordinal))).Index(Api(),cancellation.Token);return Print(new{documents=knowledge.Documents.Count,chunks=knowledge.Chunks.Count,cachedChunks=cache.Vectors.Count});}
                 if (command == "search")
                 {
                     if (args.Length < 2 || args[1].StartsWith("--", StringComparison.Ordinal)) throw new ArgumentException("search <query> --workspace <directory>");
-                    // Only the top 8 matches are returned.
-                    var staged=await KnowledgeIndex.LoadAsync(workspace,new EngineConfig{KnowledgeSources=new KnowledgeSources{Repositories=new Dictionary<string,KnowledgeRepository>(StringComparer.OrdinalIgnoreCase){["okf"]=new KnowledgeRepository{Path="."}}}},cancellation.Token);var matches0=staged.Search(args[1],null,8);return Print(new{matches=matches0.Select(m=>new{m.Score,m.Chunk.DocumentPath,m.Chunk.Heading,m.Snippet})});
+                    // Keyword search, without API calls; at most knowledgeResults matches are returned.
+                    var matches0=await new KnowledgeSearch(workspace,knowledge).Find(args[1],null,cancellation.Token);return Print(new{matches=matches0.Select(m=>new{m.Score,document=m.Chunk.DocumentId,passage=m.Chunk.Id,m.Chunk.Text})});
                 }
                 if (command != "run") throw new ArgumentException("unknown engine command");
                 var task = options.TryGetValue("--task-file", out var taskFile)&&!string.IsNullOrWhiteSpace(taskFile)
@@ -164,21 +179,12 @@ namespace RenviLix.Cli
                 // 400,000 three-byte characters is 1,200,000 bytes and is rejected.
                 // Whitespace-only text is rejected too.
                 if (string.IsNullOrWhiteSpace(task) || Encoding.UTF8.GetByteCount(task) > 1024 * 1024) throw new ArgumentException("task must contain 1 byte through 1 MiB");
-                // The key comes from OPENAI_API_KEY when it is non-empty. Otherwise the user is
-                // prompted, even with --preview, before the run starts.
-                OpenAiApi? api=null;string? key=null; using var http = new HttpClient(); key = Environment.GetEnvironmentVariable("OPENAI_API_KEY") is { Length: > 0 } environmentKey ? environmentKey : ReadKey(cancellation.Token);
-                api = new OpenAiApi(http, "https://api.openai.com/v1", key);
-                // The cache path is passed only when engine.yaml enables embeddings; otherwise
-                // CachedEmbedder receives null.
-                var embedder = config.UseEmbeddings ? knowledge.CachePath : null;
-                // A single round goes through RunAsync and more rounds through RunRoundsAsync.
-                // Team and SkillSet IDs are split on commas, trimmed and de-duplicated
-                // case-insensitively, with the first spelling and its order kept. An omitted
-                // option passes null.
-                var run = rounds == "1"
-                    ? await workspace.RunAsync(task, new CachedEmbedder(embedder, api), config.MaxParallel, config.MaxTokensPerAgent, config.MaxKnowledgeMatches, options.TryGetValue("--teams",out var teams)?teams.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).Select(t=>t.Length>0?t:throw new ArgumentException("empty Team ID")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray():null, options.TryGetValue("--skills",out var skills)?skills.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).Select(s=>s.Length>0?s:throw new ArgumentException("empty SkillSet ID")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray():null, api, options.ContainsKey("--preview"), project, cancellation.Token)
-                    : await workspace.RunRoundsAsync(task, new CachedEmbedder(embedder, api), config.MaxParallel, config.MaxTokensPerAgent, config.MaxKnowledgeMatches, options.TryGetValue("--teams",out var teamsList)?teamsList.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).Select(t=>t.Length>0?t:throw new ArgumentException("empty Team ID")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray():null, options.TryGetValue("--skills",out var skillsList)?skillsList.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).Select(s=>s.Length>0?s:throw new ArgumentException("empty SkillSet ID")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray():null, api, options.ContainsKey("--preview"), project, int.Parse(rounds), cancellation.Token);
-                return Print(serializedRun(run,task));
+                // --preview prints the plan: the turns in order and the passages that keyword
+                // search picks for the task. It makes no API call and writes no run.
+                if (options.ContainsKey("--preview")) return Print(new{preview=true,project,teams=teams.Select(t=>new{t.Id,t.Version,agents=t.Agents.Select(a=>new{a.Id,a.Name})}),skillSets=skills.Select(s=>new{s.Id,s.Version}),turns=Enumerable.Range(1,int.Parse(rounds!)).SelectMany(round=>teams.SelectMany(t=>t.Agents.Select(a=>new{round,agent=t.Id+"/"+a.Id}))),knowledge=new KnowledgeSearch(workspace,knowledge).Keywords(task).Select(m=>new{m.Score,passage=m.Chunk.Id})});
+                using var lockStream = workspace.Lock();
+                var run = await new TeamRunner(workspace, Api()).Run(project, task, teams, int.Parse(rounds!), knowledge, message => Console.Error.WriteLine(message), cancellation.Token, skills);
+                return Print(serializedRun(run,task,workspace));
             }
             catch (OperationCanceledException) { return 130; }
             catch (Exception exception) { WriteErr(exception); return 64; }
@@ -252,6 +258,6 @@ namespace RenviLix.Cli
             if(command=="run"){result.TryGetValue("--task",out var t);result.TryGetValue("--task-file",out var file);if((t is null)==(file is null))throw new ArgumentException("specify exactly one of --task or --task-file");}
             return result;
         }
-        private static object serializedRun(EngineRun run,string task)=>new{type="assignment",projectId=run.ProjectId,historyPath=run.HistoryPath,task,run.RoundsRequested,run.ScheduleHash,dryRun=run.DryRun,teams=run.Teams.Select(t=>new{id=t.Id,version=t.Version}),skillSets=run.SkillSets.Select(s=>new{id=s.Id}),invocations=run.Invocations.Select(i=>new{i.Order,i.TeamId,i.AgentId,i.TeamRound,i.ScheduledOrdinal,i.Input,prompt=i.SystemPrompt,response=i.Output,matches=i.Context?.Matches.Select(m=>new{score=m.Score,path=m.Chunk.DocumentPath,heading=m.Chunk.Heading,snippet=m.Snippet})})};
+        private static object serializedRun(EngineRun run,string task,EngineWorkspace workspace)=>new{type="assignment",id=run.Id,project=run.Project,task,status=run.Status,model=run.Model,teams=run.TeamHashes.Select(t=>new{id=t.Key,hash=t.Value}),skillSets=run.SkillHashes.Select(s=>new{id=s.Key,hash=s.Value}),contributions=run.Contributions.Select(c=>new{c.TeamId,c.AgentId,c.Name,c.Round,c.Text}),knowledge=run.KnowledgeChunkIds,apiCalls=run.ApiCalls,inputTokens=run.InputTokens,outputTokens=run.OutputTokens,transcript=Path.Combine(workspace.Project(run.Project),"runs",run.Id+".md"),result=Path.Combine(workspace.Project(run.Project),"runs",run.Id+".result.md")};
     }
 }

@@ -1,6 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using RenviLix.Shared.Dto.Marketplace;
-using RenviLix.Shared.Dto.Offers;
 
 namespace RenviLix.Client.Marketplace;
 

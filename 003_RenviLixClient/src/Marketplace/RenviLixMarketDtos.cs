@@ -88,7 +88,11 @@ public sealed class MarketReviewInput
     public string Action { get; set; } = "approve";
 }
 
-public sealed class MarketDocumentInput
+/// <summary>
+/// A record, so a copy can change some members with "with". The members after Markdown describe a
+/// document sent for assessment.
+/// </summary>
+public sealed record MarketDocumentInput
 {
     public int? VitrineId { get; set; }
     public Guid? Version { get; set; }
@@ -98,6 +102,15 @@ public sealed class MarketDocumentInput
 
     [Required, StringLength(65_536)]
     public string Markdown { get; set; } = "";
+
+    public string Title { get; set; } = "";
+    public string DocumentType { get; set; } = "";
+    public string SectorOrCategory { get; set; } = "";
+    public string BriefOrPrompt { get; set; } = "";
+    public Dictionary<string, object?>? Content { get; set; }
+    public Dictionary<string, object?> Metadata { get; set; } = new();
+    public Dictionary<string, object?> ComplianceChecklist { get; set; } = new();
+    public IReadOnlyList<string> Capabilities { get; set; } = [];
 }
 
 public sealed class MarketAskInput
