@@ -5,6 +5,13 @@ namespace RenviLix.Engine;
 /// <summary>Runs team/skill turns in order. Turn N receives the configured prior memory, knowledge excerpts, and all prior run turns.</summary>
 public sealed class TeamRunner(EngineWorkspace workspace, IEngineApi api)
 {
+    /// <summary>
+    /// The embedding cache scope of a selection: Team and SkillSet ids, sorted ordinally and joined
+    /// with commas, so the same selection in any order shares one cache.
+    /// </summary>
+    public static string Scope(IReadOnlyList<TeamPackage> teams, IReadOnlyList<SkillPackage> skills) =>
+        string.Join(",", teams.Select(t => t.Id).Concat(skills.Select(skill => skill.Id)).Order(StringComparer.Ordinal));
+
     public async Task<EngineRun> Run(string projectId, string task, IReadOnlyList<TeamPackage> teams, int rounds, KnowledgeBundle knowledge, Action<string>? progress, CancellationToken ct, IReadOnlyList<SkillPackage>? skills = null)
     {
         skills ??= [];
@@ -51,7 +58,7 @@ public sealed class TeamRunner(EngineWorkspace workspace, IEngineApi api)
             progress?.Invoke(workspace.Settings.UseEmbeddings ? "Preparing knowledge vectors and selecting context…" : "Selecting knowledge by keywords…");
             // Ids are sorted ordinally before joining, so the same Teams and SkillSets selected in
             // any order produce the same key.
-            var knowledgeMatches = await new KnowledgeSearch(workspace, knowledge, string.Join(",", teams.Select(t => t.Id).Concat(skills.Select(skill => skill.Id)).Order(StringComparer.Ordinal))).Find(task, api, ct);
+            var knowledgeMatches = await new KnowledgeSearch(workspace, knowledge, Scope(teams, skills)).Find(task, api, ct);
             run.KnowledgeChunkIds = knowledgeMatches.Select(match => match.Chunk.Id).ToList();
             // Built in turn order; its last entry marks the final turn for isLastTurn.
             var participants = teams.SelectMany(team => team.Agents.Select(agent => team.Id + "/" + agent.Id)).ToArray();

@@ -163,8 +163,8 @@ namespace RenviLix.Cli
                 // OPENAI_BASE_URL, when set and non-empty, replaces OpenAI's address.
                 using var http = new HttpClient{Timeout=TimeSpan.FromSeconds(config.RequestTimeoutSeconds)};
                 OpenAiApi Api() => new(http, Environment.GetEnvironmentVariable("OPENAI_BASE_URL") is { Length: > 0 } baseUrl ? baseUrl : "https://api.openai.com/v1", Environment.GetEnvironmentVariable("OPENAI_API_KEY") is { Length: > 0 } environmentKey ? environmentKey : ReadKey(cancellation.Token), config.MaxApiCalls);
-                // The scope is the one TeamRunner builds, so a later run reuses this cache.
-                if(command=="index"){using var held=workspace.Lock();var cache=await new KnowledgeSearch(workspace,knowledge,string.Join(",",teams.Select(t=>t.Id).Concat(skills.Select(s=>s.Id)).Order(StringComparer.Ordinal))).Index(Api(),cancellation.Token);return Print(new{documents=knowledge.Documents.Count,chunks=knowledge.Chunks.Count,cachedChunks=cache.Vectors.Count});}
+                // The scope is TeamRunner's, so a later run with the same selection reuses this cache.
+                if(command=="index"){using var held=workspace.Lock();var cache=await new KnowledgeSearch(workspace,knowledge,TeamRunner.Scope(teams,skills)).Index(Api(),cancellation.Token);return Print(new{documents=knowledge.Documents.Count,chunks=knowledge.Chunks.Count,cachedChunks=cache.Vectors.Count});}
                 if (command == "search")
                 {
                     if (args.Length < 2 || args[1].StartsWith("--", StringComparison.Ordinal)) throw new ArgumentException("search <query> --workspace <directory>");
