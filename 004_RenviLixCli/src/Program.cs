@@ -154,8 +154,9 @@ namespace RenviLix.Cli
                 // spelling and its order kept. Without --teams four-musketeers is selected.
                 var workspace = new EngineWorkspace(Required("--workspace"));
                 var config = workspace.Settings;
-                var teams = TeamPackage.Select(workspace, options.TryGetValue("--teams",out var teamIds)?teamIds!.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).Select(t=>t.Length>0?t:throw new ArgumentException("empty Team ID")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray():["four-musketeers"]);
-                var skills = SkillPackage.Select(workspace, options.TryGetValue("--skills",out var skillIds)?skillIds!.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).Select(s=>s.Length>0?s:throw new ArgumentException("empty SkillSet ID")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray():[], teams);
+                string[] Ids(string key, string kind, string[] fallback) => options.TryGetValue(key,out var ids)?ids!.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).Select(id=>id.Length>0?id:throw new ArgumentException($"empty {kind} ID")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray():fallback;
+                var teams = TeamPackage.Select(workspace, Ids("--teams", "Team", ["four-musketeers"]));
+                var skills = SkillPackage.Select(workspace, Ids("--skills", "SkillSet", []), teams);
                 var knowledge = KnowledgeReader.Combine(KnowledgeReader.Read(workspace.Knowledge), teams, skills);
                 if(command=="knowledge")return Print(new{documents=knowledge.Documents.Select(d=>new{d.Id,d.Title,d.Type})});
                 // The key comes from OPENAI_API_KEY when it is non-empty. Otherwise the user is
@@ -184,7 +185,7 @@ namespace RenviLix.Cli
                 if (options.ContainsKey("--preview")) return Print(new{preview=true,project,teams=teams.Select(t=>new{t.Id,t.Version,agents=t.Agents.Select(a=>new{a.Id,a.Name})}),skillSets=skills.Select(s=>new{s.Id,s.Version}),turns=Enumerable.Range(1,int.Parse(rounds!)).SelectMany(round=>teams.SelectMany(t=>t.Agents.Select(a=>new{round,agent=t.Id+"/"+a.Id}))),knowledge=new KnowledgeSearch(workspace,knowledge).Keywords(task).Select(m=>new{m.Score,passage=m.Chunk.Id})});
                 using var lockStream = workspace.Lock();
                 var run = await new TeamRunner(workspace, Api()).Run(project, task, teams, int.Parse(rounds!), knowledge, message => Console.Error.WriteLine(message), cancellation.Token, skills);
-                return Print(serializedRun(run,task,workspace));
+                return Print(serializedRun(run,task,workspace.Project(run.Project)));
             }
             catch (OperationCanceledException) { return 130; }
             catch (Exception exception) { WriteErr(exception); return 64; }
@@ -258,6 +259,6 @@ namespace RenviLix.Cli
             if(command=="run"){result.TryGetValue("--task",out var t);result.TryGetValue("--task-file",out var file);if((t is null)==(file is null))throw new ArgumentException("specify exactly one of --task or --task-file");}
             return result;
         }
-        private static object serializedRun(EngineRun run,string task,EngineWorkspace workspace)=>new{type="assignment",id=run.Id,project=run.Project,task,status=run.Status,model=run.Model,teams=run.TeamHashes.Select(t=>new{id=t.Key,hash=t.Value}),skillSets=run.SkillHashes.Select(s=>new{id=s.Key,hash=s.Value}),contributions=run.Contributions.Select(c=>new{c.TeamId,c.AgentId,c.Name,c.Round,c.Text}),knowledge=run.KnowledgeChunkIds,apiCalls=run.ApiCalls,inputTokens=run.InputTokens,outputTokens=run.OutputTokens,transcript=Path.Combine(workspace.Project(run.Project),"runs",run.Id+".md"),result=Path.Combine(workspace.Project(run.Project),"runs",run.Id+".result.md")};
+        private static object serializedRun(EngineRun run,string task,string projectDirectory)=>new{type="assignment",id=run.Id,project=run.Project,task,status=run.Status,model=run.Model,teams=run.TeamHashes.Select(t=>new{id=t.Key,hash=t.Value}),skillSets=run.SkillHashes.Select(s=>new{id=s.Key,hash=s.Value}),contributions=run.Contributions.Select(c=>new{c.TeamId,c.AgentId,c.Name,c.Round,c.Text}),knowledge=run.KnowledgeChunkIds,apiCalls=run.ApiCalls,inputTokens=run.InputTokens,outputTokens=run.OutputTokens,transcript=Path.Combine(projectDirectory,"runs",run.Id+".md"),result=Path.Combine(projectDirectory,"runs",run.Id+".result.md")};
     }
 }
