@@ -8,12 +8,8 @@ namespace RenviLix.Tests;
 
 /// <summary>The assess command against the service stand-in, and the rules it rests on.</summary>
 [Collection("stand-ins")]
-public class AssessTests(StandIns standIns) : IDisposable
+public class AssessTests(StandIns standIns) : InTemporaryDirectory
 {
-    private readonly string root = Programs.TemporaryDirectory();
-
-    public void Dispose() => Directory.Delete(root, true);
-
     private (int Code, string Out, string Err) Assess(string? key, params string[] args) =>
         Programs.Cli(root, new Dictionary<string, string?> { ["RENVILIX_API_URL"] = standIns.ServiceUrl, ["RENVILIX_API_KEY"] = key },
             ["assess", "--root", ".", "--handle", "@brand", "--csv", "m.csv", "--out", "d.json", .. args]);

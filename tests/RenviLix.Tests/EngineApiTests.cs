@@ -5,12 +5,8 @@ namespace RenviLix.Tests;
 
 /// <summary>index and run through OpenAiApi against the OpenAI stand-in.</summary>
 [Collection("stand-ins")]
-public class EngineApiTests(StandIns standIns) : IDisposable
+public class EngineApiTests(StandIns standIns) : InTemporaryDirectory
 {
-    private readonly string root = Programs.TemporaryDirectory();
-
-    public void Dispose() => Directory.Delete(root, true);
-
     private (int Code, string Out, string Err) Engine(params string[] args) =>
         Programs.Cli(root, new Dictionary<string, string?> { ["OPENAI_API_KEY"] = "sk-test", ["OPENAI_BASE_URL"] = standIns.OpenAiUrl }, ["engine", .. args]);
 

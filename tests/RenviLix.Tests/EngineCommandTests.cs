@@ -3,16 +3,13 @@ using System.Text.Json;
 namespace RenviLix.Tests;
 
 /// <summary>The engine commands that need no API, run as the program.</summary>
-public class EngineCommandTests : IDisposable
+public class EngineCommandTests : InTemporaryDirectory
 {
     private static readonly Dictionary<string, string?> NoApi = new() { ["OPENAI_API_KEY"] = "", ["OPENAI_BASE_URL"] = "" };
-    private readonly string root = Programs.TemporaryDirectory();
 
     private (int Code, string Out, string Err) Engine(params string[] args) => Programs.Cli(root, NoApi, ["engine", .. args]);
 
     internal static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;
-
-    public void Dispose() => Directory.Delete(root, true);
 
     [Fact]
     public void HelpAndUsageExitWith64()

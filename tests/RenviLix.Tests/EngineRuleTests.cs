@@ -4,12 +4,8 @@ using RenviLix.Engine;
 namespace RenviLix.Tests;
 
 /// <summary>The Block, package and knowledge rules that install, pack and run rest on.</summary>
-public class EngineRuleTests : IDisposable
+public class EngineRuleTests : InTemporaryDirectory
 {
-    private readonly string root = Programs.TemporaryDirectory();
-
-    public void Dispose() => Directory.Delete(root, true);
-
     private string Write(string folder, params (string Path, string Text)[] files)
     {
         foreach (var (path, text) in files)

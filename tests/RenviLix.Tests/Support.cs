@@ -25,13 +25,14 @@ public static class Programs
         if (!process.WaitForExit(120_000)) { process.Kill(true); throw new TimeoutException("renvilix " + string.Join(' ', args)); }
         return (process.ExitCode, output.Result, error.Result);
     }
+}
 
-    public static string TemporaryDirectory()
-    {
-        string path = Path.Combine(Path.GetTempPath(), "renvilix-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(path);
-        return path;
-    }
+/// <summary>Gives each test a new directory of its own and deletes it afterwards.</summary>
+public abstract class InTemporaryDirectory : IDisposable
+{
+    protected readonly string root = Directory.CreateTempSubdirectory("renvilix-tests-").FullName;
+
+    public void Dispose() => Directory.Delete(root, true);
 }
 
 /// <summary>Starts both stand-ins on free loopback ports for the tests that reach them.</summary>
