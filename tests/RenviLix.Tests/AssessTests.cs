@@ -17,7 +17,7 @@ public class AssessTests(StandIns standIns) : InTemporaryDirectory
     [Fact]
     public void AssessReportsTheValuationAndImportsTheMeasurements()
     {
-        var result = Assess(null, "--campaign", "c1", "--region", "California", "--budget", "40", "--minimum", "50");
+        var result = Assess(null, "--campaign", "c1", "--region", "California", "--budget", "40", "--minimum", "50", "--max-posts", "3");
         Assert.Equal(0, result.Code);
         var report = Json(result.Out);
         var valuation = report.GetProperty("campaign").GetProperty("report").GetProperty("Measurement").GetProperty("Valuation");
@@ -25,14 +25,14 @@ public class AssessTests(StandIns standIns) : InTemporaryDirectory
         Assert.Equal(JsonValueKind.Null, report.GetProperty("dispatch").ValueKind);
         Assert.StartsWith("CALL TO ACTION: ", report.GetProperty("marketDelivery").GetProperty("template").GetString());
         var import = report.GetProperty("import");
-        Assert.Equal(11, import.GetProperty("Accepted").GetInt32());
+        Assert.Equal(3, import.GetProperty("Accepted").GetInt32());
         Assert.Matches("^[0-9a-f]{2}(-[0-9a-f]{2}){31}$", import.GetProperty("batches").GetString());
         string[] rows = File.ReadAllLines(Path.Combine(root, "m.csv"));
         string hash = Convert.ToHexString(SHA256.HashData("@brand:California"u8)).ToLowerInvariant();
-        Assert.Equal(12, rows.Length);
+        Assert.Equal(4, rows.Length);
         Assert.All(rows[1..], row => Assert.EndsWith($",{hash},California", row));
         Assert.DoesNotContain("@brand", File.ReadAllText(Path.Combine(root, "m.csv")));
-        Assert.Equal(11, Json(File.ReadAllText(Path.Combine(root, "d.json"))).GetProperty("Accepted").GetInt32());
+        Assert.Equal(3, Json(File.ReadAllText(Path.Combine(root, "d.json"))).GetProperty("Accepted").GetInt32());
     }
 
     [Fact]
