@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using RenviLix.Blocks;
 using RenviLix.Cli;
 using RenviLix.Client;
 using RenviLix.Client.Aggregators.Instagram;
@@ -15,14 +16,14 @@ internal class Program
     {
         if (args.FirstOrDefault() == "engine") return await EngineCommands.Execute(args[1..]);
         if (args.Length == 0 || args[0] != "assess") return Usage();
-        string? root=null,handle=null,csv=null,out_=null,link=null,region=null,img=null;int posts=10; bool post=false,dry=false;decimal budget=25,min=0;
+        string? root=null,handle=null,csv=null,output=null,link=null,region=null,img=null;int posts=10; bool post=false,dry=false;decimal budget=25,min=0;
         string? campaign=null,publisher="RenviLixCli",publisherType="cli",publisherDisplay="RenviLix CLI",provider=null,model=null,market=null,language=null,capabilities=null,templates=null,suggestedAction=null,rationale=null,header=null,data=null,disclosure=null;
         int agents=1,days=1;bool templateConf=false,disclosureConf=false;
         // Scanning starts at 1 to skip "assess". --json sets post without taking a value, while
         // --post-text sets post and also reads a value. A flag given last with no value makes
         // Value throw instead of printing usage.
-        for(int i=1;i<args.Length;i++)switch(args[i]){case "--root":root=Value(args,ref i);break;case "--handle":handle=Value(args,ref i);break;case "--csv":csv=Value(args,ref i);break;case "--out":out_=Value(args,ref i);break;case "--json":case "--post-text":post=true;if(args[i]=="--post-text")img=Value(args,ref i);break;case "--dry-run":dry=true;break;case "--budget":budget=decimal.Parse(Value(args,ref i));break;case "--minimum":min=decimal.Parse(Value(args,ref i));break;case "--max-posts":posts=int.Parse(Value(args,ref i));break;case "--region":region=Value(args,ref i);break;case "--link":link=Value(args,ref i);break;case "--campaign":campaign=Value(args,ref i);break;case "--publisher":publisher=Value(args,ref i);break;case "--publisher-type":publisherType=Value(args,ref i);break;case "--publisher-display":publisherDisplay=Value(args,ref i);break;case "--provider":provider=Value(args,ref i);break;case "--model":model=Value(args,ref i);break;case "--agent-count":agents=int.Parse(Value(args,ref i));break;case "--days":days=int.Parse(Value(args,ref i));break;case "--market":market=Value(args,ref i);break;case "--language":language=Value(args,ref i);break;case "--capabilities":capabilities=Value(args,ref i);break;case "--approved-templates":templates=Value(args,ref i);break;case "--template-confidence":templateConf=true;break;case "--suggested-action":suggestedAction=Value(args,ref i);break;case "--rationale":rationale=Value(args,ref i);break;case "--approved-data-sources":data=Value(args,ref i);break;case "--disclosure":disclosure=Value(args,ref i);break;case "--disclosure-confirmed":disclosureConf=true;break;case "--header":header=Value(args,ref i);break;default:return Usage();}
-        if(root is null||handle is null||csv is null||out_ is null||campaign is null)return Usage();
+        for(int i=1;i<args.Length;i++)switch(args[i]){case "--root":root=Value(args,ref i);break;case "--handle":handle=Value(args,ref i);break;case "--csv":csv=Value(args,ref i);break;case "--out":output=Value(args,ref i);break;case "--json":case "--post-text":post=true;if(args[i]=="--post-text")img=Value(args,ref i);break;case "--dry-run":dry=true;break;case "--budget":budget=decimal.Parse(Value(args,ref i));break;case "--minimum":min=decimal.Parse(Value(args,ref i));break;case "--max-posts":posts=int.Parse(Value(args,ref i));break;case "--region":region=Value(args,ref i);break;case "--link":link=Value(args,ref i);break;case "--campaign":campaign=Value(args,ref i);break;case "--publisher":publisher=Value(args,ref i);break;case "--publisher-type":publisherType=Value(args,ref i);break;case "--publisher-display":publisherDisplay=Value(args,ref i);break;case "--provider":provider=Value(args,ref i);break;case "--model":model=Value(args,ref i);break;case "--agent-count":agents=int.Parse(Value(args,ref i));break;case "--days":days=int.Parse(Value(args,ref i));break;case "--market":market=Value(args,ref i);break;case "--language":language=Value(args,ref i);break;case "--capabilities":capabilities=Value(args,ref i);break;case "--approved-templates":templates=Value(args,ref i);break;case "--template-confidence":templateConf=true;break;case "--suggested-action":suggestedAction=Value(args,ref i);break;case "--rationale":rationale=Value(args,ref i);break;case "--approved-data-sources":data=Value(args,ref i);break;case "--disclosure":disclosure=Value(args,ref i);break;case "--disclosure-confirmed":disclosureConf=true;break;case "--header":header=Value(args,ref i);break;default:return Usage();}
+        if(root is null||handle is null||csv is null||output is null||campaign is null)return Usage();
         var headerObj=new Dictionary<string,object?>();
         // Each comma-separated pair is split at its first '=' or ':'. "a=b:c" gives key "a" and
         // value "b:c", and a later duplicate key overwrites an earlier one. A pair with neither
@@ -33,7 +34,7 @@ internal class Program
         var apiUrl=Environment.GetEnvironmentVariable("RENVILIX_API_URL") is { Length: > 0 } apiUrlEnv ? apiUrlEnv : "https://api.renvilix.example/v1";
         // This client always uses Ollama/llama3.2 for the assessment. --provider and --model only
         // reach workApi.
-        var onDemand=new RenviLixApiClient(http,apiUrl,new ProviderRuntime{Provider="Ollama",Model="llama3.2"});
+        var assessApi=new RenviLixApiClient(http,apiUrl,new ProviderRuntime{Provider="Ollama",Model="llama3.2"});
         // "minimum" falls back to the budget when --minimum is not positive: --budget 40 alone
         // gives fee=40 and minimum=40. Template confidence is only 100 or 0. RENVILIX_MAJORITY
         // replaces "accepted" whenever the variable is defined. The end date is today (UTC) plus
@@ -42,9 +43,9 @@ internal class Program
         // The record copy keeps Metadata and ComplianceChecklist but replaces Content as a whole,
         // so campaign is added again. The rationale is cut to 500 chars, and Capabilities becomes
         // an empty array when --capabilities is absent.
-        var marketInput=marketRequest with { Content=new Dictionary<string,object?>{ ["provider"]=provider,["providerTask"]="content",["messages"]=new[]{new{role="user",content="create"}},["maxTokens"]=32,["temperature"]=0.2,["numPredict"]=32,["model"]=null,["language"]=language,["locale"]=language,["connection"]=Environment.GetEnvironmentVariable("RENVILIX_CONNECTION"),["apiKey"]=Environment.GetEnvironmentVariable("RENVILIX_API_KEY"),["baseUrl"]="http://localhost:11434/api",["socialImpact"]=skipLong(rationale??"Measured impact for the approved assignment"),["campaign"]=campaign},Capabilities=capabilities?.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>() };
+        var marketInput=marketRequest with { Content=new Dictionary<string,object?>{ ["provider"]=provider,["providerTask"]="content",["messages"]=new[]{new{role="user",content="create"}},["maxTokens"]=32,["temperature"]=0.2,["numPredict"]=32,["model"]=null,["language"]=language,["locale"]=language,["connection"]=Environment.GetEnvironmentVariable("RENVILIX_CONNECTION"),["apiKey"]=Environment.GetEnvironmentVariable("RENVILIX_API_KEY"),["baseUrl"]="http://localhost:11434/api",["socialImpact"]=Truncate(rationale??"Measured impact for the approved assignment"),["campaign"]=campaign},Capabilities=capabilities?.Split(',',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>() };
         var workApi=new RenviLixApiClient(http,apiUrl,new ProviderRuntime{Provider=provider??"Ollama",Model=model});
-        var assess=await onDemand.AssessAsync(marketInput);
+        var assess=await assessApi.AssessAsync(marketInput);
         var assessValuation=assess.Measurement.Valuation;
         // The remote template is fetched only when RENVILIX_API_KEY is non-empty. Otherwise the
         // local three-line text is used, and any null part concatenates as empty.
@@ -58,13 +59,13 @@ internal class Program
         // ensures the written rows are flushed before being read.
         await using(var stream=File.Create(csv))await new InstagramWatcher(handle+(region is null?"":":"+region)).WriteAsync(stream,region??"influencer",posts);
         // Every imported row reuses the single assessment's valuation, with Predicted fixed at 0.
-        var imp=await new InfluencerCsvBatchImporter().ImportAsync(csv,1,async(n,ct)=>new AssessResult{HandleHash=n.HandleHash,Region=n.Region,Label="measurement",Predicted=0m,Valuation=assessValuation,GeneratedAt=DateTime.UtcNow,AssessmentVersion="x",ContractVersion="x"},default);
+        var imported=await new InfluencerCsvBatchImporter().ImportAsync(csv,1,async(n,ct)=>new AssessResult{HandleHash=n.HandleHash,Region=n.Region,Label="measurement",Predicted=0m,Valuation=assessValuation,GeneratedAt=DateTime.UtcNow,AssessmentVersion="x",ContractVersion="x"},default);
         // BitConverter.ToString joins bytes with dashes, so the root bytes 0xAB,0x01 read "ab-01".
         // The gates list is fixed text and is not computed here.
-        var result=new{campaign=new{id=campaign,capabilities=marketInput.Capabilities,report=assess},dispatch,marketDelivery=new{requested=post,dryRun=dry,provider=marketInput.Content!["provider"],language,messages=post&&!dry?"publication-note-only":"omitted-by-flag",templates,template,rationale,gates=new[]{"approved-template","automated-qualification-channel","impression-prediction-transparency","immutable-storage","visible-disclosure","majority-approval","compensation-reasonableness"}},import=new{imp.Accepted,batches=BitConverter.ToString(imp.MerkleRoot).ToLowerInvariant(),importedId=campaign}};
+        var result=new{campaign=new{id=campaign,capabilities=marketInput.Capabilities,report=assess},dispatch,marketDelivery=new{requested=post,dryRun=dry,provider=marketInput.Content!["provider"],language,messages=post&&!dry?"publication-note-only":"omitted-by-flag",templates,template,rationale,gates=new[]{"approved-template","automated-qualification-channel","impression-prediction-transparency","immutable-storage","visible-disclosure","majority-approval","compensation-reasonableness"}},import=new{imported.Accepted,batches=BitConverter.ToString(imported.MerkleRoot).ToLowerInvariant(),importedId=campaign}};
         // The --out file gets compact JSON with a narrower shape; stdout gets the indented full
         // result.
-        await File.WriteAllTextAsync(out_,JsonSerializer.Serialize(new{assess,imp.Accepted,Action=suggestedAction}));
+        await File.WriteAllTextAsync(output,JsonSerializer.Serialize(new{assess,imported.Accepted,Action=suggestedAction}));
         Console.WriteLine(JsonSerializer.Serialize(result,new JsonSerializerOptions{WriteIndented=true}));return 0;
     }
     /// <summary>
@@ -75,7 +76,7 @@ internal class Program
     /// Advances i past the consumed value so the caller's loop skips it.
     /// </summary>
     static string Value(string[] a,ref int i)=>i+1<a.Length?a[++i]:throw new ArgumentException("missing value");
-    static string skipLong(string value)=>value.Length>500?value[..500]:value;
+    static string Truncate(string value)=>value.Length>500?value[..500]:value;
 }
 
 namespace RenviLix.Cli
@@ -108,7 +109,7 @@ namespace RenviLix.Cli
                 if (command == "init")
                 {
                     if (rounds != "1") throw new ArgumentException("--rounds applies to run");
-                    var directory = command == "init" && args.Length > 1 && !args[1].StartsWith("--", StringComparison.Ordinal) ? Path.GetFullPath(args[1]) : Required("--workspace");
+                    var directory = args.Length > 1 && !args[1].StartsWith("--", StringComparison.Ordinal) ? Path.GetFullPath(args[1]) : Required("--workspace");
                     EngineWorkspace.Initialize(directory);
                     return Print(new{engine="initialized",workspace=new DirectoryInfo(directory).FullName});
                 }
@@ -170,7 +171,7 @@ namespace RenviLix.Cli
                 {
                     if (args.Length < 2 || args[1].StartsWith("--", StringComparison.Ordinal)) throw new ArgumentException("search <query> --workspace <directory>");
                     // Keyword search, without API calls; at most knowledgeResults matches are returned.
-                    var matches0=await new KnowledgeSearch(workspace,knowledge).Find(args[1],null,cancellation.Token);return Print(new{matches=matches0.Select(m=>new{m.Score,document=m.Chunk.DocumentId,passage=m.Chunk.Id,m.Chunk.Text})});
+                    var matches=await new KnowledgeSearch(workspace,knowledge).Find(args[1],null,cancellation.Token);return Print(new{matches=matches.Select(m=>new{m.Score,document=m.Chunk.DocumentId,passage=m.Chunk.Id,m.Chunk.Text})});
                 }
                 if (command != "run") throw new ArgumentException("unknown engine command");
                 var task = options.TryGetValue("--task-file", out var taskFile)&&!string.IsNullOrWhiteSpace(taskFile)
@@ -185,7 +186,7 @@ namespace RenviLix.Cli
                 if (options.ContainsKey("--preview")) return Print(new{preview=true,project,teams=teams.Select(t=>new{t.Id,t.Version,agents=t.Agents.Select(a=>new{a.Id,a.Name})}),skillSets=skills.Select(s=>new{s.Id,s.Version}),turns=Enumerable.Range(1,int.Parse(rounds!)).SelectMany(round=>teams.SelectMany(t=>t.Agents.Select(a=>new{round,agent=t.Id+"/"+a.Id}))),knowledge=new KnowledgeSearch(workspace,knowledge).Keywords(task).Select(m=>new{m.Score,passage=m.Chunk.Id})});
                 using var lockStream = workspace.Lock();
                 var run = await new TeamRunner(workspace, Api()).Run(project, task, teams, int.Parse(rounds!), knowledge, message => Console.Error.WriteLine(message), cancellation.Token, skills);
-                return Print(serializedRun(run,task,workspace.Project(run.Project)));
+                return Print(RunOutput(run,task,workspace.Project(run.Project)));
             }
             catch (OperationCanceledException) { return 130; }
             catch (Exception exception) { WriteErr(exception); return 64; }
@@ -213,22 +214,21 @@ namespace RenviLix.Cli
             Console.WriteLine();
             return value.ToString().Trim();
         }
-        private static void Help()=>Console.WriteLine("RenviLix local Engine · 0.2.0\r\n\r\nengine init <new-directory>             Create a workspace with Four Musketeers\r\nengine blocks                          List installed Team and SkillSet Blocks\r\nengine teams                           List installed Teams and their Agents\r\nengine install <source>                Install a Block: directory, ZIP, HTTPS URL or bundled ID\r\nengine pack <Block-directory> <zip>     Validate and package your own Block\r\nengine knowledge                       Read local Markdown/OKF and selected Block knowledge\r\nengine index                           Cache embeddings for changed knowledge\r\nengine search \"your query\"             Search selected knowledge\r\nengine run --task \"assignment\"         Run Four Musketeers, one round\r\n\r\nRun/knowledge/index/search options:\r\n  --teams first-team,second-team        Teams share the assignment and contributions (default: four-musketeers)\r\n  --skills media-posts                  Apply compatible SkillSets, in the order listed\r\nRun options:\r\n  --project name                        Separate history and memory (default: default)\r\n  --task-file assignment.md             Read an assignment instead of --task\r\n  --rounds 1                            1–5 rounds in listed Agent/Team order\r\n  --preview                             Inspect setup without paid API calls\r\nInstall options:\r\n  --sha256 expected-hex-digest          Verify a ZIP before installation\r\n\r\nAll commands except init/pack accept --workspace <directory> (default: current directory).\r\nConfigure model/limits in engine.yaml. OPENAI_API_KEY is optional if you enter the hidden prompt.\r\nThe key is never saved. With useEmbeddings: false, knowledge search uses local keywords.\r\nBundled Blocks: four-musketeers, media-posts. Initialization installs only four-musketeers.\r\nEach selected Agent makes one model call per round; enabled embeddings use additional API calls.");
+        private static void Help()=>Console.WriteLine($"RenviLix local Engine · {BundledBlocks.EngineVersion}\r\n\r\nengine init <new-directory>             Create a workspace with Four Musketeers\r\nengine blocks                          List installed Team and SkillSet Blocks\r\nengine teams                           List installed Teams and their Agents\r\nengine install <source>                Install a Block: directory, ZIP, HTTPS URL or bundled ID\r\nengine pack <Block-directory> <zip>     Validate and package your own Block\r\nengine knowledge                       Read local Markdown/OKF and selected Block knowledge\r\nengine index                           Cache embeddings for changed knowledge\r\nengine search \"your query\"             Search selected knowledge\r\nengine run --task \"assignment\"         Run Four Musketeers, one round\r\n\r\nRun/knowledge/index/search options:\r\n  --teams first-team,second-team        Teams share the assignment and contributions (default: four-musketeers)\r\n  --skills media-posts                  Apply compatible SkillSets, in the order listed\r\nRun options:\r\n  --project name                        Separate history and memory (default: default)\r\n  --task-file assignment.md             Read an assignment instead of --task\r\n  --rounds 1                            1–5 rounds in listed Agent/Team order\r\n  --preview                             Inspect setup without paid API calls\r\nInstall options:\r\n  --sha256 expected-hex-digest          Verify a ZIP before installation\r\n\r\nAll commands except init/pack accept --workspace <directory> (default: current directory).\r\nConfigure model/limits in engine.yaml. OPENAI_API_KEY is optional if you enter the hidden prompt.\r\nThe key is never saved. With useEmbeddings: false, knowledge search uses local keywords.\r\nBundled Blocks: four-musketeers, media-posts. Initialization installs only four-musketeers.\r\nEach selected Agent makes one model call per round; enabled embeddings use additional API calls.");
         /// <summary>
         /// Opt returns the fallback when the key is absent. A key that is present must parse as an
         /// int and satisfy the check, so a key stored with a null value throws.
         /// </summary>
-        private sealed class Args:Dictionary<string,string?>{public new string? Opt(string key,string fallback,Func<int,bool> check){var ok=!ContainsKey(key)||this[key] is {} v&&int.TryParse(v,out var n)&&check(n);if(!ok)throw new ArgumentException(key+" is invalid");return this.TryGetValue(key,out var value)?value!:fallback;}}
+        private sealed class Args:Dictionary<string,string?>{public string? Opt(string key,string fallback,Func<int,bool> check){var ok=!ContainsKey(key)||this[key] is {} v&&int.TryParse(v,out var n)&&check(n);if(!ok)throw new ArgumentException(key+" is invalid");return this.TryGetValue(key,out var value)?value!:fallback;}}
         private static Args ParseOptions(string[] tokens, string command, CancellationToken cancellation)
         {
             // The number of positionals is 2 for pack and 1 for init, install and search. The
             // "project" commands alone may take --teams, --skills, --project, --task-file and
             // --preview.
-            var result=new Args(); bool project=command is "run" or "knowledge" or "index" or "search"; bool previewCommand=project; int positionals=command=="pack"?2:command is "init" or "install" or "search"?1:0;
+            var result=new Args(); bool project=command is "run" or "knowledge" or "index" or "search"; int positionals=command=="pack"?2:command is "init" or "install" or "search"?1:0;
             var allowed=new HashSet<string>(StringComparer.Ordinal){"--workspace"};
             if(command=="install")allowed.Add("--sha256");
-            if(project){allowed.Add("--teams");allowed.Add("--skills");allowed.Add("--project");allowed.Add("--task-file");}
-            if(previewCommand)allowed.Add("--preview");
+            if(project){allowed.Add("--teams");allowed.Add("--skills");allowed.Add("--project");allowed.Add("--task-file");allowed.Add("--preview");}
             if(command=="run"){allowed.Add("--task");allowed.Add("--rounds");}
             // All "--" tokens are checked against the command's allowed set before any values are
             // read. The check is ordinal, so option names are case-sensitive.
@@ -259,6 +259,6 @@ namespace RenviLix.Cli
             if(command=="run"){result.TryGetValue("--task",out var t);result.TryGetValue("--task-file",out var file);if((t is null)==(file is null))throw new ArgumentException("specify exactly one of --task or --task-file");}
             return result;
         }
-        private static object serializedRun(EngineRun run,string task,string projectDirectory)=>new{type="assignment",id=run.Id,project=run.Project,task,status=run.Status,model=run.Model,teams=run.TeamHashes.Select(t=>new{id=t.Key,hash=t.Value}),skillSets=run.SkillHashes.Select(s=>new{id=s.Key,hash=s.Value}),contributions=run.Contributions.Select(c=>new{c.TeamId,c.AgentId,c.Name,c.Round,c.Text}),knowledge=run.KnowledgeChunkIds,apiCalls=run.ApiCalls,inputTokens=run.InputTokens,outputTokens=run.OutputTokens,transcript=Path.Combine(projectDirectory,"runs",run.Id+".md"),result=Path.Combine(projectDirectory,"runs",run.Id+".result.md")};
+        private static object RunOutput(EngineRun run,string task,string projectDirectory)=>new{type="assignment",id=run.Id,project=run.Project,task,status=run.Status,model=run.Model,teams=run.TeamHashes.Select(t=>new{id=t.Key,hash=t.Value}),skillSets=run.SkillHashes.Select(s=>new{id=s.Key,hash=s.Value}),contributions=run.Contributions.Select(c=>new{c.TeamId,c.AgentId,c.Name,c.Round,c.Text}),knowledge=run.KnowledgeChunkIds,apiCalls=run.ApiCalls,inputTokens=run.InputTokens,outputTokens=run.OutputTokens,transcript=Path.Combine(projectDirectory,"runs",run.Id+".md"),result=Path.Combine(projectDirectory,"runs",run.Id+".result.md")};
     }
 }
