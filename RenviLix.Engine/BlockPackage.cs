@@ -1,7 +1,3 @@
-using System.Text.Json;
-using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
-
 namespace RenviLix.Engine;
 
 /// <summary>

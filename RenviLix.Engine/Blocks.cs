@@ -1,12 +1,3 @@
-using System.Numerics;
-using System.Text.Json;
-using System.Net.Http.Json;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using Markdig;
-using YamlDotNet.Serialization;
-using RenviLix.Engine;
-
 namespace RenviLix.Engine;
 
 public sealed class TeamCompatibility
@@ -48,7 +39,7 @@ public sealed record SkillPackage(
     string Instructions,
     IReadOnlyList<TeamCompatibility> CompatibleTeams,
     IReadOnlyList<SkillPrompt> AgentPrompts,
-    KnowledgeBundle? Knowledge,
+    KnowledgeBundle Knowledge,
     string Hash)
 {
     /// <summary>

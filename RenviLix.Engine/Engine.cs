@@ -1,12 +1,5 @@
 using System.IO.Compression;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using Markdig;
 using RenviLix.Blocks;
-using YamlDotNet.Core;
-using YamlDotNet.Serialization;
 namespace RenviLix.Engine;
 public sealed class EngineSettings {
     public void Validate() {

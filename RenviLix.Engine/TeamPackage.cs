@@ -1,5 +1,3 @@
-using YamlDotNet.Serialization;
-
 namespace RenviLix.Engine;
 
 /// <summary>Immutable Team snapshot.</summary>

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
 using System.Text.Json;
 using Markdig;
 using Markdig.Syntax;
