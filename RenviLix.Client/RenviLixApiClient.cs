@@ -46,10 +46,10 @@ public sealed class RenviLixApiClient(HttpClient http)
     public Task<AngelBatchReceipt> CompleteBatchAsync(long id, AngelBatchResult result, CancellationToken ct = default)
         => ReadAsync<AngelBatchReceipt>(http.PostAsJsonAsync($"api/angels/batches/{id}/complete", result, ct), ct);
 
-    public Task <AngelSavedMessage> PublishAsync(AngelPublishRequest input, CancellationToken ct = default)
+    public Task<AngelSavedMessage> PublishAsync(AngelPublishRequest input, CancellationToken ct = default)
         => ReadAsync<AngelSavedMessage>(http.PostAsJsonAsync("api/angels/messages", input, ct), ct);
 
-    public Task <AngelSavedMessage> ReplyAsync(long questionId, string text, CancellationToken ct = default)
+    public Task<AngelSavedMessage> ReplyAsync(long questionId, string text, CancellationToken ct = default)
         => ReadAsync<AngelSavedMessage>(http.PostAsJsonAsync($"api/angels/questions/{questionId}/reply",
             new AngelReplyRequest { Text = text }, ct), ct);
 

@@ -45,10 +45,10 @@ public sealed class OpenAiApi(HttpClient http, string baseUrl, string apiKey, in
         var root = doc.RootElement;
         // Usage is added to the totals before the status check. Tokens from incomplete or refused
         // replies still count.
-        int input_tokens = 0, output_tokens = 0;
+        int inputTokens = 0, outputTokens = 0;
         if (root.TryGetProperty("usage", out var usage) && usage.ValueKind == JsonValueKind.Object)
         {
-            input_tokens = Number(usage, "input_tokens"); output_tokens = Number(usage, "output_tokens"); InputTokens += input_tokens; OutputTokens += output_tokens;
+            inputTokens = Number(usage, "input_tokens"); outputTokens = Number(usage, "output_tokens"); InputTokens += inputTokens; OutputTokens += outputTokens;
         }
         if (!root.TryGetProperty("status", out var status) || status.GetString() != "completed") throw new EngineException("OpenAI did not return a completed response. It was not recorded as a successful Agent contribution. Check maxOutputTokens or retry later.");
         var parts = new List<string>();
@@ -62,7 +62,7 @@ public sealed class OpenAiApi(HttpClient http, string baseUrl, string apiKey, in
         // Emptiness is judged on the joined text, so a reply made only of whitespace parts is
         // rejected.
         if (parts.Count == 0 || string.IsNullOrWhiteSpace(string.Join("", parts))) throw new EngineException("OpenAI returned no text for this turn.");
-        return new ModelReply(string.Join("\n", parts), input_tokens, output_tokens);
+        return new ModelReply(string.Join("\n", parts), inputTokens, outputTokens);
     }
 
     public async Task<IReadOnlyList<float[]>> Embed(IReadOnlyList<string> input, string model, int dimensions, CancellationToken ct)

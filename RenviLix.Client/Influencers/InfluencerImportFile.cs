@@ -21,7 +21,7 @@ public static class InfluencerImportFile
         {
             // The size is checked before appending, so the text never exceeds 2,097,152
             // characters.
-            if (text.Length + read > 2_097_152)
+            if (text.Length + read > InfluencerImportRequest.MaxTextLength)
                 throw new ArgumentException("The file is too large. Use a batch of at most 2 million characters.");
             text.Append(buffer, 0, read);
         }
