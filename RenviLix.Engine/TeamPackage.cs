@@ -24,13 +24,13 @@ public sealed record TeamPackage(string Id, string Name, string Version, string 
         string instructions = ReadPrompt(definition.Instructions);
         var agents = new List<TeamAgent>();
         var ids = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var model in definition.Agents)
+        foreach (var agent in definition.Agents)
         {
             // An empty YAML list entry gives a null Agent. Agent IDs are compared
             // case-sensitively.
-            if (model is null || !ids.Add(EngineFiles.Id(model.Id))) throw new EngineException("Each Agent needs a unique ID within its Team.");
-            if (string.IsNullOrWhiteSpace(model.Name)) throw new EngineException("Each Agent needs a name.");
-            agents.Add(new TeamAgent(model.Id, model.Name, ReadPrompt(model.Prompt)));
+            if (agent is null || !ids.Add(EngineFiles.Id(agent.Id))) throw new EngineException("Each Agent needs a unique ID within its Team.");
+            if (string.IsNullOrWhiteSpace(agent.Name)) throw new EngineException("Each Agent needs a name.");
+            agents.Add(new TeamAgent(agent.Id, agent.Name, ReadPrompt(agent.Prompt)));
         }
         // The hash covers the raw team.yaml plus every resolved prompt text in Agent order.
         // Editing a prompt file alone changes it.

@@ -1,5 +1,5 @@
 // Stand-in for the RenviLix service API (api.renvilix.example): every path that RenviLixApiClient
-// and TemplateManager (003) call, answered with 003's own records from state held in memory and
+// and TemplateManager (RenviLix.Client) call, answered with the Client's own records from state held in memory and
 // lost when it stops. Start it bound to 127.0.0.1:
 //   dotnet run --project stubs/RenviLixService -- --urls http://127.0.0.1:5090
 // and point the program and the Client at it with RENVILIX_API_URL=http://127.0.0.1:5090/v1.
